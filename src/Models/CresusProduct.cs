@@ -42,7 +42,7 @@ namespace Quanotra.Cid
                 return CresusProductKind.None;
             }
 
-            switch (licenseId.Substring(1, 2))
+            switch (licenseId.Substring(0, 2))
             {
                 case "20":
                     return CresusProductKind.Compta;
