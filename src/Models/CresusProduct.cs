@@ -345,7 +345,7 @@ namespace Quanotra.Cid
                             i++;
                         }
 
-                        switch (i)
+                        switch (res.Count)
                         {
                             case 1:
                                 version += ".0.000";
