@@ -192,21 +192,21 @@ namespace Quanotra.Cid
         {
             installedDirectories = new List<string>();
 
-            var ret = ByCode(GetRegisterKey(kind), out installedDirectories);
+            var ret = IsInstalledByBundleId(GetRegisterKey(kind), out installedDirectories);
 
             if (!ret)
             {
-                ret = ByCode(GetNewRegisterKey(kind), out installedDirectories);
+                ret = IsInstalledByBundleId(GetNewRegisterKey(kind), out installedDirectories);
             }
 
             return ret;
         }
 
-        private static bool ByCode(string registerKey, out List<string> installedDirectories)
+        private static bool IsInstalledByBundleId(string bundleId, out List<string> installedDirectories)
         {
             installedDirectories = new List<string>();
 
-            string command = "(mdfind 'kMDItemCFBundleIdentifier == " + registerKey + "')";
+            string command = "(mdfind 'kMDItemCFBundleIdentifier == " + bundleId + "')";
             string scriptFile = "sh";
             string arg = "-c \"" + command + "\"";
             string result = null;
