@@ -409,7 +409,7 @@ namespace Quanotra.Cid
             }
             else
             {
-                return GetWindowRegisterKey(productKind);
+                return GetWindowsRegisterKey(productKind);
             }
         }
 
@@ -456,7 +456,7 @@ namespace Quanotra.Cid
 
             else
             {
-                return GetWindowRegisterKey(productKind);
+                return GetWindowsRegisterKey(productKind);
             }
         }
 
@@ -478,7 +478,7 @@ namespace Quanotra.Cid
             }
         }
 
-        private static string GetWindowRegisterKey(CresusProductKind productKind)
+        private static string GetWindowsRegisterKey(CresusProductKind productKind)
         {
             var softwareKey = Environment.Is64BitOperatingSystem
              ? "SOFTWARE\\Wow6432Node"
