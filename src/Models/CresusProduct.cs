@@ -147,10 +147,10 @@ namespace Quanotra.Cid
                     {
                         bool result = (key != null);
 
-                        if (result == true)
+                        if (result)
                         {
 
-                            string dirPath = key?.GetValue("InstallDir") as string;
+                            string dirPath = key.GetValue("InstallDir") as string;
 
                             if (!string.IsNullOrWhiteSpace(dirPath))
                             {
